@@ -97,7 +97,7 @@ namespace BerlogaClient
 
     public static class Program
     {
-        private static readonly string BaseAppDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BerlogaClient");
+        internal static readonly string BaseAppDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BerlogaClient");
         /// <summary>
         /// Each build gets its own unpack folder because the module version id changes on every
         /// compile. A newer build never overwrites DLLs that an older build has loaded.
@@ -267,7 +267,7 @@ namespace BerlogaClient
     // процессом с ключом `--send "<file>"`.
     public class SendToBerlogaForm : Form
     {
-        private const string ServerBase = "https://kpk-server.example";
+        internal const string ServerBase = "https://kpk-server.example";
 
         private readonly string _filePath;
         private readonly ComboBox _destBox;
