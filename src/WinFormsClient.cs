@@ -267,7 +267,8 @@ namespace BerlogaClient
     // процессом с ключом `--send "<file>"`.
     public class SendToBerlogaForm : Form
     {
-        internal const string ServerBase = "https://kpk-server.example";
+        // Адрес сервера: переменная окружения BERLOGA_SERVER, иначе основной сервер.
+        internal static string ServerBase { get { return Environment.GetEnvironmentVariable("BERLOGA_SERVER") ?? "https://kpk-server.example"; } }
 
         private readonly string _filePath;
         private readonly ComboBox _destBox;
