@@ -61,7 +61,7 @@ namespace Microsoft.Web.WebView2.WinForms
                 while ((line = reader.ReadLine()) != null)
                 {
                     WebView2 target = _current;
-                    if (line.Trim().Length > 0 && target != null && !target.IsDisposed) target.BeginInvoke((Action<string>)target.DeliverWebMessage, line);
+                    if (line.Trim().Length > 0 && target != null && !target.IsDisposed) target.DeliverWebMessage(line);
                 }
             }
         }
